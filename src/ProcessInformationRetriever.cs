@@ -568,6 +568,8 @@ namespace Torritix.TechHub.Plugins
 
         public void Dispose()
         {
+            // The initial collection may still be adding counters, so it is waited for first.
+            _initialTask.Wait();
             // Waiting on the semaphore keeps disposal from freeing counters while a snapshot is
             // reading them.
             using var _ = _sem.DisposableWait();

@@ -52,4 +52,14 @@ public class ProcessInformationRetrieverTests
         child.WaitForExit();
         Assert.Null(Find(retriever, child.Id));
     }
+
+    [Fact]
+    public void DisposeFreesTheCounters()
+    {
+        var retriever = NewRetriever();
+        Assert.NotNull(Own(retriever).ElapsedTimeInSeconds);
+
+        retriever.Dispose();
+        Assert.Null(Own(retriever).ElapsedTimeInSeconds);
+    }
 }
