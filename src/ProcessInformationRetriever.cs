@@ -500,6 +500,7 @@ namespace Torritix.TechHub.Plugins
                     // The event handler stores totals under the event's ProcessName, so a process
                     // only gets network figures when that name has exactly the form Process_{pid}.
                     string processKey = $"Process_{procInfo.ProcessId}";
+                    procInfo.NetworkReceivedTotalInBytes = procInfo.NetworkSentTotalInBytes = null;
                     if (_processNetworkCounterData.TryGetValue(processKey, out NetworkCounterData networkCounterData))
                     {
                         procInfo.NetworkReceivedTotalInBytes = networkCounterData.RecievedTotalInBytes;

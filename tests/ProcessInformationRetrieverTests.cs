@@ -54,6 +54,47 @@ public class ProcessInformationRetrieverTests
     }
 
     [Fact]
+    public void NetworkTotalsGoToTheNextSnapshotOnlyWhileActive()
+    {
+        using var retriever = NewRetriever();
+        retriever.Activate();
+        Raise(100, 10);
+        Raise(50, 0);
+        Raise(5, 5, name: "");
+
+        ProcessInformation first = Own(retriever);
+        Assert.Equal(150UL, first.NetworkReceivedTotalInBytes);
+        Assert.Equal(10UL, first.NetworkSentTotalInBytes);
+
+        Raise(0, 0);
+        ProcessInformation second = Own(retriever);
+        Assert.Null(second.NetworkReceivedTotalInBytes);
+        Assert.Null(second.NetworkSentTotalInBytes);
+
+        retriever.Deactivate();
+        Raise(100, 5);
+        Assert.Null(Own(retriever).NetworkReceivedTotalInBytes);
+    }
+
+    [Fact]
+    public void MissingSupportAndNullEventAreLoggedNotThrown()
+    {
+        using (var withoutSupport = NewRetriever(withSession: false))
+        {
+            withoutSupport.Activate();
+            withoutSupport.Deactivate();
+        }
+        using var retriever = NewRetriever();
+        retriever.Activate();
+        _session.Raise<NetworkTraceEvent>(null);
+
+        string log = _log.ToString();
+        Assert.Contains("ERROR ProcessInfoPlugin: failed to register NetworkTraceEvent", log);
+        Assert.Contains("ERROR ProcessInformationRetriever: failed to deregister NetworkTraceEvent", log);
+        Assert.Contains("ERROR OnProcessNetworkDataEvent: EventTraceWindowsArgs is null", log);
+    }
+
+    [Fact]
     public void DisposeFreesTheCounters()
     {
         var retriever = NewRetriever();
