@@ -18,7 +18,7 @@ namespace PInvoke
 
         public static nint OpenProcess(ProcessAccess desiredAccess, bool inheritHandle, int processId)
         {
-            if (processId > 0 && Directory.Exists($"/proc/{processId}"))
+            if (Directory.Exists($"/proc/{processId}"))
             {
                 return processId;
             }
