@@ -2,6 +2,7 @@
 // this machine, read through System.Diagnostics.Process.
 using System.Collections;
 using System.Diagnostics;
+using Torritix.TechHub.Sdk.Common.Utilities.Extensions;
 
 namespace Torritix.TechHub.Common.Utilities
 {
@@ -17,7 +18,7 @@ namespace Torritix.TechHub.Common.Utilities
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-        public void Dispose() => items.ToList().ForEach(item => item.Dispose());
+        public void Dispose() => items.ForEach(item => item.Dispose());
     }
 
     public class SmarterWmiHelper2(string scope, string className)
