@@ -459,7 +459,7 @@ namespace Torritix.TechHub.Plugins
                 {
                     try
                     {
-                        return procEx.PerfCounters[pcName].ReadValue<float>();
+                        return procEx.PerfCounters.TryGetValue(pcName, out IPdhCounter counter) ? counter.ReadValue<float>() : null;
                     }
                     catch (System.ComponentModel.Win32Exception ex)
                     {
