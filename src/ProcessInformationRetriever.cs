@@ -359,7 +359,7 @@ namespace Torritix.TechHub.Plugins
             {
                 // Unlike the other failures, this one stops the snapshot. Without fresh PIDs, the
                 // active and exited marking below would be meaningless.
-                _pidQuery!.CollectData();
+                _pidQuery?.CollectData();
             }
             catch (Exception e)
             {
