@@ -580,6 +580,8 @@ namespace Torritix.TechHub.Plugins
                 procEx.Dispose();
             }
             _query?.Dispose();
+            _allProcessIdCounter.Values.ForEach(counter => counter.Dispose());
+            _pidQuery?.Dispose();
         }
 
         /// <summary>

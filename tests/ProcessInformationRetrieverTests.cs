@@ -95,12 +95,13 @@ public class ProcessInformationRetrieverTests
     }
 
     [Fact]
-    public void DisposeFreesTheCounters()
+    public void DisposeClosesTheQueries()
     {
         var retriever = NewRetriever();
         Assert.NotNull(Own(retriever).ElapsedTimeInSeconds);
 
         retriever.Dispose();
-        Assert.Null(Own(retriever).ElapsedTimeInSeconds);
+        var closed = Assert.Throws<Exception>(() => retriever.GetAllProcessInformation());
+        Assert.StartsWith("failed to collect data for PID counters", closed.Message);
     }
 }
