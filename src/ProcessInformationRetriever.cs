@@ -132,15 +132,15 @@ namespace Torritix.TechHub.Plugins
                 try
                 {
                     _log.Debug($"instead, try using System.Diagnostics.Process stack to retrieve module info...");
-                    ProcessModule? mm = process.MainModule;
-                    procInfo.ModulePath = mm?.FileName;
-                    (procInfo.ProductVersion, string error1) = FileVersionInfoHelper.GetProductVersion(mm?.FileName);
-                    if (!string.IsNullOrEmpty(error1)) {
-                        _log.Error($"failed to get product version").Debug("GetModuleInfo: " + error1);
+                    ProcessModule? mainModule = process.MainModule;
+                    procInfo.ModulePath = mainModule?.FileName;
+                    (procInfo.ProductVersion, string error) = FileVersionInfoHelper.GetProductVersion(mainModule?.FileName);
+                    if (!string.IsNullOrEmpty(error)) {
+                        _log.Error($"failed to get product version").Debug("GetModuleInfo: " + error);
                     }
-                    procInfo.FileDescription = mm?.FileVersionInfo?.FileDescription;
-                    procInfo.FileVersion = mm?.FileVersionInfo?.FileVersion;
-                    procInfo.ProductName = mm?.FileVersionInfo?.ProductName;
+                    procInfo.FileDescription = mainModule?.FileVersionInfo?.FileDescription;
+                    procInfo.FileVersion = mainModule?.FileVersionInfo?.FileVersion;
+                    procInfo.ProductName = mainModule?.FileVersionInfo?.ProductName;
                 }
                 catch (Exception ex)
                 {
@@ -166,10 +166,10 @@ namespace Torritix.TechHub.Plugins
                         procInfo.ModulePath = path;
                         try
                         {
-                            (procInfo.ProductVersion, string error2) = FileVersionInfoHelper.GetProductVersion(path);
-                            if (!string.IsNullOrEmpty(error2))
+                            (procInfo.ProductVersion, string error) = FileVersionInfoHelper.GetProductVersion(path);
+                            if (!string.IsNullOrEmpty(error))
                             {
-                                _log.Error($"failed to get product version").Debug("GetModuleInfo: " + error2);
+                                _log.Error($"failed to get product version").Debug("GetModuleInfo: " + error);
                             }
                             procInfo.FileDescription = FileVersionInfo.GetVersionInfo(path).FileDescription;
                             procInfo.FileVersion = FileVersionInfo.GetVersionInfo(path).FileVersion;
@@ -481,8 +481,8 @@ namespace Torritix.TechHub.Plugins
                 // by 100 gives the process's share of all CPUs. For example, 50 on 4 cores gives
                 // 0.125, and over a 2 second interval that is 0.25 seconds. If the counter, the
                 // core count or the interval is null, the result is null.
-                float? timeDiff = cpu / cpuCount / 100;
-                procInfo.ProcessorTimeInSeconds = timeDiff * samplingInterval;
+                float? cpuShare = cpu / cpuCount / 100;
+                procInfo.ProcessorTimeInSeconds = cpuShare * samplingInterval;
 
                 procInfo.ElapsedTimeInSeconds = ReadFromCounter("Elapsed Time");
                 procInfo.DataBytesPerSec = ReadFromCounter("IO Data Bytes/sec");
