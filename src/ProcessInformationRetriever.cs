@@ -284,11 +284,10 @@ namespace Torritix.TechHub.Plugins
                 try
                 {
                     int pid = counter.ReadValue<int>();
-                    (string, int) idTuple = (name, pid);
                     ProcessInformationExtension procEx = BuildProcessInformationExtension(name, pid);
                     if (procEx != null)
                     {
-                        _allProcessEx[idTuple] = procEx;
+                        _allProcessEx[(name, pid)] = procEx;
                     }
                 }
                 catch (Exception e)
@@ -304,7 +303,7 @@ namespace Torritix.TechHub.Plugins
                 // This first collect gives rate counters such as "% Processor Time" their baseline
                 // sample. It must also set the timestamp that the interval is measured from.
                 _query!.CollectData();
-                _lastSampleTimestamp = System.DateTime.Now;
+                _lastSampleTimestamp = DateTime.Now;
             }
             catch
             {
@@ -444,7 +443,7 @@ namespace Torritix.TechHub.Plugins
 
             // Calculate timestamp and interval since last sample
             DateTime sampleTimestamp = DateTime.Now;
-            int? cpuCount = System.Environment.ProcessorCount > 0 ? System.Environment.ProcessorCount : null;
+            int? cpuCount = Environment.ProcessorCount > 0 ? Environment.ProcessorCount : null;
             // There is no interval until a previous sample exists. Before the first sample, or if
             // the clock moved backwards, this stays null, and so does the CPU time.
             float? samplingInterval = _lastSampleTimestamp != DateTime.MinValue && _lastSampleTimestamp < sampleTimestamp
