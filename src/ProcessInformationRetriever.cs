@@ -390,7 +390,7 @@ namespace Torritix.TechHub.Plugins
                 (string, int) tuple = (name, pid);
                 if (_allProcessEx.TryGetValue(tuple, out var procEx))
                 {
-                    // Found exisit process
+                    // Found existing process
                     procEx.IsActiveProcess = true;
                 }
                 else
